@@ -1057,7 +1057,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// ETH cambia a las 18:00 ET.
 			// Un tick posterior a las 18:00 ya pertenece al día siguiente.
-			if (ModoSesion == ObneLinPerfilSesionModo.ETH)
+			if (ModoSesion == ObneLinSesionModoVolumeProfileZone.ETH)
 			{
 				incluirTick = true;
 				// In ETH every tick is included and keyed by the trading day of the primary bar's

@@ -14,6 +14,9 @@ using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
 using NinjaTrader.Core;
 using NinjaTrader.Gui.Chart;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Orientation = System.Windows.Controls.Orientation;
+using ImageSource = System.Windows.Media.ImageSource;
 #endregion
 
 // LORVETRO-VolumeProfileZone: panel manual y utilidades visuales.
@@ -55,6 +58,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// outlives the frame.
 			layout.Dispose();
 		}
+
+		// The logo's art is missing, so a blank 1×1 transparent PNG holds its place.
+		private const string EmbeddedFtLogoPngBase64 = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGNgAAIAAAUAAXpeqz8AAAAASUVORK5CYII=";
 
 		/// <summary>
 		/// The decoded image is cached in logoFtImageSource. A failed decode leaves it null, so the
@@ -257,6 +263,23 @@ namespace NinjaTrader.NinjaScript.Indicators
 			});
 		}
 
+		/// <summary>
+		/// Writes the status line and renews the labels that carry a state. Does nothing while the
+		/// panel doesn't exist.
+		/// </summary>
+		private void ActualizarPanelManualUI(string estado)
+		{
+			if (panelManual == null)
+				return;
+
+			txtEstadoManual.Text = estado;
+			btnPeriodoPerfil.Content = "PERFIL " + ObtenerTextoPeriodoPerfil();
+			btnMostrarPerfiles.Content = "PERFILES " + (perfilesVisibles ? "ON" : "OFF");
+			btnDesvVWAPSesion.Content = "DESV SES " + ObtenerTextoDesviacionVWAP(DesviacionesVWAPSesion);
+			btnDesvVWAPSemanal.Content = "DESV SEM " + ObtenerTextoDesviacionVWAP(DesviacionesVWAPSemanal);
+			btnLadoActual.Content = UbicacionPerfilActual == ObneLinPerfilUbicacionVolumeProfileZone.Izquierda ? "ACT IZQ" : "ACT DER";
+		}
+
 		private string ObtenerTextoPeriodoPerfil()
 		{
 			// Every period other than Semanal is labelled SES.
@@ -344,6 +367,38 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// The last profile has no following key change, so its value area is computed here.
 			if (perfilActual != null)
 				perfilActual.CalcularAreaDeValor(AreaValorPct);
+		}
+
+		/// <summary>
+		/// Builds the manual profile from the stored volume of the bars between the two clicks,
+		/// whichever came first. The cached levels are grouped already. With no stored volume in
+		/// the range there is no manual profile.
+		/// </summary>
+		private void ConstruirPerfilManualDesdeRango(int inicio, int fin)
+		{
+			PerfilSesionTick perfil = null;
+
+			for (int barIdx = Math.Min(inicio, fin); barIdx <= Math.Max(inicio, fin); barIdx++)
+			{
+				Dictionary<double, double> precios;
+				if (volumenManualPorBarra == null || !volumenManualPorBarra.TryGetValue(barIdx, out precios) || precios == null)
+					continue;
+
+				DateTime t = BarsArray[0].GetTime(barIdx);
+				if (perfil == null)
+					perfil = new PerfilSesionTick(t, t, barIdx);
+
+				foreach (KeyValuePair<double, double> kv in precios)
+					perfil.AgregarTick(kv.Key, kv.Value, TickSize, 1, t, barIdx);
+			}
+
+			perfilManual = perfil;
+			if (perfil == null)
+				return;
+
+			perfil.CalcularAreaDeValor(AreaValorPct);
+			// BORRAR turned the manual profile off.
+			MostrarPerfilManual = true;
 		}
 
 		private void BtnVWAPSesion_Click(object sender, RoutedEventArgs e)
@@ -580,7 +635,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		private void BtnLadoActual_Click(object sender, RoutedEventArgs e)
 		{
 			UbicacionPerfilActual = UbicacionPerfilActual == ObneLinPerfilUbicacionVolumeProfileZone.Izquierda
-				? ObneLinPerfilUbicacionVolumeProfileZone.BordeDerecho
+				? ObneLinPerfilUbicacionVolumeProfileZone.Derecha
 				: ObneLinPerfilUbicacionVolumeProfileZone.Izquierda;
 			ActualizarPanelManualUI("Actual: " + (UbicacionPerfilActual == ObneLinPerfilUbicacionVolumeProfileZone.Izquierda ? "Izq" : "Borde der"));
 			ForceRefresh();

@@ -25,6 +25,133 @@ namespace NinjaTrader.NinjaScript.Indicators
 	/// </summary>
 	public partial class FTVolumeProfileZone : Indicator
 	{
+		// ========== ESTADO INTERNO ==========
+
+		// --- Perfiles: sesión, semanal, el del periodo elegido y el manual ---
+		private List<PerfilSesionTick> perfilesSesion;
+		private List<PerfilSesionTick> perfilesSemanal;
+		private List<PerfilSesionTick> perfiles;
+		private PerfilSesionTick perfilActualSesion;
+		private PerfilSesionTick perfilActualSemanal;
+		private PerfilSesionTick perfilActual;
+		private PerfilSesionTick perfilManual;
+		private DateTime clavePerfilSesionActual;
+		private DateTime clavePerfilSemanalActual;
+		private DateTime clavePerfilActual;
+		private bool perfilSesionInicializado;
+		private bool perfilSemanalInicializado;
+		private bool perfilInicializado;
+		// Only the PERFILES button turns the drawing of profiles off.
+		private bool perfilesVisibles = true;
+		private readonly object lockPerfiles = new object();
+
+		// --- VWAP ---
+		private double sumaPVWAPSesion;
+		private double sumaP2VWAPSesion;
+		private double sumaVolVWAPSesion;
+		private double sumaPVWAPSemanal;
+		private double sumaP2VWAPSemanal;
+		private double sumaVolVWAPSemanal;
+		private DateTime claveVWAPSesion;
+		private DateTime claveVWAPSemanal;
+		private Dictionary<int, double> vwapSesionPorBarra;
+		private Dictionary<int, double> vwapSemanalPorBarra;
+		private Dictionary<int, double> desviacionVWAPSesionPorBarra;
+		private Dictionary<int, double> desviacionVWAPSemanalPorBarra;
+		private HashSet<int> inicioTramoVWAPSesion;
+		private HashSet<int> inicioTramoVWAPSemanal;
+
+		// --- Prior Day ---
+		private DateTime claveDiaPriorActual;
+		private bool diaPriorInicializado;
+		private bool priorDayDisponible;
+		private int barraInicioDiaPrior;
+		private double diaPriorOpen;
+		private double diaPriorHigh;
+		private double diaPriorLow;
+		private double diaPriorClose;
+		private double pdOpen;
+		private double pdHigh;
+		private double pdLow;
+		private double pdClose;
+
+		// --- VSA / VPA ---
+		private Dictionary<int, SenalVSA> senalesVSA;
+		private EventoAbsorcionVSA eventoAbsCompra;
+		private EventoAbsorcionVSA eventoAbsVenta;
+		private int ultimaBarraVSAEvaluada;
+		private int ultimaAbsCompraBarra;
+		private int ultimaAbsVentaBarra;
+		private double ultimaAbsCompraNivel;
+		private double ultimaAbsVentaNivel;
+		private double ultimaAbsCompraZonaAlta;
+		private double ultimaAbsVentaZonaBaja;
+		private int ultimaSenalCompraBarra;
+		private int ultimaSenalVentaBarra;
+		private int ultimaClimaxBarra;
+		private TipoPrealertaVSA tipoPrealerta;
+		private int barraPrealerta;
+		private double precioPrealerta;
+		private int puntajePrealerta;
+		private int ultimaAlertaPreBarra;
+		private TipoPrealertaVSA ultimaAlertaPreTipo;
+
+		// --- Perfil manual: volumen por barra y selección ---
+		private Dictionary<int, Dictionary<double, double>> volumenManualPorBarra;
+		private Queue<int> barrasVolumenManualOrden;
+		private bool seleccionManualActiva;
+		private bool esperandoSegundoClickManual;
+		private int barraManualInicioSeleccion;
+		private bool mouseManualSuscripto;
+
+		// --- Panel manual (WPF) ---
+		private bool panelManualInsertado;
+		private System.Windows.Controls.Grid panelManual;
+		private System.Windows.Controls.StackPanel contenedorPanelManual;
+		private System.Windows.Controls.Border cabeceraPanel;
+		private System.Windows.Controls.StackPanel cuerpoPanel;
+		private System.Windows.Controls.Button btnMinimizarPanel;
+		private System.Windows.Controls.Button btnPeriodoPerfil;
+		private System.Windows.Controls.Button btnMostrarPerfiles;
+		private System.Windows.Controls.Button btnVWAPSesion;
+		private System.Windows.Controls.Button btnVWAPSemanal;
+		private System.Windows.Controls.Button btnDesvVWAPSesion;
+		private System.Windows.Controls.Button btnDesvVWAPSemanal;
+		private System.Windows.Controls.Button btnVSA;
+		private System.Windows.Controls.Button btnAlertasVSA;
+		private System.Windows.Controls.Button btnPriorDay;
+		private System.Windows.Controls.Button btnPerfilManual;
+		private System.Windows.Controls.Button btnBorrarManual;
+		private System.Windows.Controls.Button btnLadoActual;
+		private System.Windows.Controls.Button btnPaleta;
+		private System.Windows.Controls.TextBlock txtEstadoManual;
+		private bool panelMinimizado;
+		private bool arrastrandoPanel;
+		private System.Windows.Point puntoInicioArrastre;
+		private System.Windows.Thickness margenInicioArrastre;
+		private System.Windows.Media.ImageSource logoFtImageSource;
+
+		// --- Direct2D / DirectWrite ---
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushPerfil;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushAreaValor;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushPOC;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVA;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushCaja;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushBordeCaja;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushTexto;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVWAPSesion;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVWAPSemanal;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVSACompra;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVSAVenta;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushVSAClimax;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushPriorDayOH;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushPriorDayLC;
+		private SharpDX.Direct2D1.SolidColorBrush dxBrushPriorDayExt;
+		private TextFormat textFormatEtiquetas;
+		private int ultimoTamanoFuente;
+
+		private SessionIterator iteradorSesiones;
+
 		protected override void OnStateChange()
 		{
 			if (State == State.SetDefaults)
