@@ -598,6 +598,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 		{
 			if (p == null || p.EstaVacio) return false;
 
+			// Only OnRender brings the value area up to date, and only for the period shown, so a
+			// pending one is computed here before its levels are read.
+			if (p.RequiereRecalculo) p.CalcularAreaDeValor(AreaValorPct);
+
 			// A level at or below zero is treated as unset.
 			if (p.PrecioPOC > 0 && Math.Abs(precio - p.PrecioPOC) <= distancia) return true;
 			if (p.PrecioVAH > 0 && Math.Abs(precio - p.PrecioVAH) <= distancia) return true;
