@@ -747,7 +747,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 			int inicio = barraManualInicioSeleccion;
 			int fin = barActual;
 			ConstruirPerfilManualDesdeRango(inicio, fin);
-			CancelarSeleccionManual("Manual OK");
+			// With no stored volume in the range no profile was built.
+			CancelarSeleccionManual(perfilManual != null ? "Manual OK" : "Sin volumen en el rango");
 			e.Handled = true;
 			ForceRefresh();
 		}
