@@ -936,26 +936,26 @@ namespace NinjaTrader.NinjaScript.Indicators
     		{
     			if (BarsArray != null && BarsArray.Length > 0 && BarsArray[0] != null)
     			{
-    				int lastBarInternal = BarsArray[0].Count;
+    				int cantidadBarras = BarsArray[0].Count;
     				// With 10000 primary bars and a setting of 2000, secondary updates are skipped
     				// while the primary bar is below 8000.
-    				int cutoffBar = Math.Max(0, lastBarInternal - BarrasHistoricasAProcesar);
+    				int cutoffBar = Math.Max(0, cantidadBarras - BarrasHistoricasAProcesar);
     				if (CurrentBars[0] < cutoffBar) return; // barra muy vieja, la saltamos
     			}
     		}
 
     		// The secondary series' time goes where callees take the tick time, and the primary
     		// bar's time where they take the bar time.
-    		DateTime tiempoAnteriorInternal = Times[1][0];
-    		DateTime tiempoActualInternal = Times[0][0];
+    		DateTime tiempoTick = Times[1][0];
+    		DateTime tiempoPrimario = Times[0][0];
     		double closeVela = Closes[1][0];
     		double volumenVela = Volumes[1][0];
     		int barraVisual = CurrentBars[0];
 
     		// VWAP
     		ActualizarVWAPs(
-    			tiempoAnteriorInternal,
-    			tiempoActualInternal,
+    			tiempoTick,
+    			tiempoPrimario,
     			closeVela,
     			volumenVela,
     			barraVisual
@@ -967,13 +967,13 @@ namespace NinjaTrader.NinjaScript.Indicators
     		// Perfil sesión
    		bool incluirTickSesion;
     		DateTime claveTickSesion;
-    		ObtenerInclusionYClaveSesion(tiempoAnteriorInternal, tiempoActualInternal, out incluirTickSesion, out claveTickSesion);
+    		ObtenerInclusionYClaveSesion(tiempoTick, tiempoPrimario, out incluirTickSesion, out claveTickSesion);
 
     		if (incluirTickSesion)
     		{
     			AgregarTickPerfilSesion(
     				claveTickSesion,
-    				tiempoAnteriorInternal,
+    				tiempoTick,
     				barraVisual,
     				closeVela,
     				volumenVela
@@ -982,12 +982,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 
     		// Perfil semanal.
 			// Lunes parte desde el domingo ETH 18:00.
-    		DateTime diaTradingTickSemanal = ObtenerDiaTradingETH(tiempoActualInternal);
+    		DateTime diaTradingTickSemanal = ObtenerDiaTradingETH(tiempoPrimario);
     		DateTime claveTickSemanal = ObtenerInicioSemanaTrading(diaTradingTickSemanal);
 
     		AgregarTickPerfilSemanal(
     			claveTickSemanal,
-    			tiempoAnteriorInternal,
+    			tiempoTick,
     			barraVisual,
     			closeVela,
     			volumenVela
@@ -1070,18 +1070,18 @@ namespace NinjaTrader.NinjaScript.Indicators
 				return;
 			}
 
-			int inicioMin;
-			int finMin;
-			ObtenerHorasModo(out inicioMin, out finMin);
+			int inicio;
+			int fin;
+			ObtenerHorasModo(out inicio, out fin);
 
 			int horaTick = HoraActualHHmm(tiempoTick);
 
 			// Outside ETH, inclusion and the key use the tick's own time.
-			incluirTick = EstaDentroVentana(horaTick, inicioMin, finMin);
+			incluirTick = EstaDentroVentana(horaTick, inicio, fin);
 
 			if (incluirTick)
 			{
-				claveTick = ObtenerClaveVentana(tiempoTick, inicioMin, finMin);
+				claveTick = ObtenerClaveVentana(tiempoTick, inicio, fin);
 			}
 		}
     	#endregion
