@@ -14,7 +14,6 @@ using NinjaTrader.Gui.Tools;
 using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
-using DrawingSize = System.Windows.Size;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -511,7 +510,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			textFormatEtiquetas = new TextFormat(
 				Globals.DirectWriteFactory,
 				"Arial",
-				(float)TamanoFuenteEtiquetas
+				TamanoFuenteEtiquetas
 			);
 		}
 

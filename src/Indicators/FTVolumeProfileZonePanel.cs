@@ -744,9 +744,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				return;
 			}
 
-			int inicio = barraManualInicioSeleccion;
-			int fin = barActual;
-			ConstruirPerfilManualDesdeRango(inicio, fin);
+			ConstruirPerfilManualDesdeRango(barraManualInicioSeleccion, barActual);
 			// With no stored volume in the range no profile was built.
 			CancelarSeleccionManual(perfilManual != null ? "Manual OK" : "Sin volumen en el rango");
 			e.Handled = true;

@@ -726,7 +726,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void RenderizarDistribucion(ChartScale chartScale, PerfilSesionTick perfil, float xInicioSesion, float xFinSesion, float anchoPerfilMax, ObneLinPerfilUbicacionVolumeProfileZone ubicacion)
         {
-            float altura = Math.Max(1f, (float)AlturaNivelPx);
+            float altura = Math.Max(1f, AlturaNivelPx);
 
             foreach (KeyValuePair<double, double> item in perfil.Niveles)
             {
